@@ -156,9 +156,9 @@ namespace proskeSetup
                     for (int i = 0; i <= (NumEntries - 1); i++)
                     {
                         // Rows start 4 bytes in, after the entry count, and are 20 bytes each
-                        // (five ints), so row 2 sits at offset 4 + 2 * 20 = 44. ToInt32 keeps only
-                        // 32 bits of the pointer.
-                        IntPtr pTCPRow = new IntPtr(pTcpTable.ToInt32() + 4 + i * Marshal.SizeOf(typeof(MIB_TCPROW)));
+                        // (five ints), so row 2 sits at offset 4 + 2 * 20 = 44. ToInt64 keeps the
+                        // whole pointer on a 64-bit process.
+                        IntPtr pTCPRow = new IntPtr(pTcpTable.ToInt64() + 4 + i * Marshal.SizeOf(typeof(MIB_TCPROW)));
                         MIB_TCPROW tTCPRow = new MIB_TCPROW();
 
                         tTCPRow = (MIB_TCPROW)(Marshal.PtrToStructure(pTCPRow, typeof(MIB_TCPROW)));

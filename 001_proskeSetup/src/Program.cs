@@ -260,11 +260,11 @@ namespace proskeSetup
                 tomcatKey.SetValue("InstallPath",
                     "C:\\Tomcat7", RegistryValueKind.String);
                 tomcatKey.SetValue("Port",
-                    http, RegistryValueKind.String);
+                    http.ToString(), RegistryValueKind.String);
                 tomcatKey.SetValue("PortA",
-                    ajp, RegistryValueKind.String);
+                    ajp.ToString(), RegistryValueKind.String);
                 tomcatKey.SetValue("PortSD",
-                    sd, RegistryValueKind.String);
+                    sd.ToString(), RegistryValueKind.String);
             }
 
 
@@ -320,7 +320,7 @@ namespace proskeSetup
                 pgsqlKey.SetValue("InstallPath",
                     "C:\\PostgreSQL", RegistryValueKind.String);
                 pgsqlKey.SetValue("Port",
-                    port, RegistryValueKind.String);
+                    port.ToString(), RegistryValueKind.String);
                 pgsqlKey.SetValue("DataPath",
                     "C:\\PostgreSQL\\data", RegistryValueKind.String);
                 pgsqlKey.SetValue("SuperUser",

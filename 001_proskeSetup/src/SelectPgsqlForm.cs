@@ -125,7 +125,7 @@ namespace proskeSetup {
 			rk.SetValue("ServiceName", info.serviceName, RegistryValueKind.String);
 			rk.SetValue("InstallPath", info.installPath, RegistryValueKind.String);
 			// The int is stored as text, e.g. 5432 becomes "5432".
-			rk.SetValue("Port",        info.port,        RegistryValueKind.String);
+			rk.SetValue("Port",        info.port.ToString(), RegistryValueKind.String);
 			rk.SetValue("DataPath",    info.dataPath,    RegistryValueKind.String);
 			rk.SetValue("SuperUser",   info.superuser,   RegistryValueKind.String);
 

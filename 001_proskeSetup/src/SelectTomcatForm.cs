@@ -192,9 +192,9 @@ namespace proskeSetup
             // the ports are saved as string values.
             regSubKey.SetValue("ServiceName", info.serviceName, RegistryValueKind.String);
             regSubKey.SetValue("InstallPath", info.installPath, RegistryValueKind.String);
-            regSubKey.SetValue("Port", info.port, RegistryValueKind.String);
-            regSubKey.SetValue("PortA", info.porta, RegistryValueKind.String);
-            regSubKey.SetValue("PortSD", info.portsd, RegistryValueKind.String);
+            regSubKey.SetValue("Port", info.port.ToString(), RegistryValueKind.String);
+            regSubKey.SetValue("PortA", info.porta.ToString(), RegistryValueKind.String);
+            regSubKey.SetValue("PortSD", info.portsd.ToString(), RegistryValueKind.String);
 
             //起動してるかどうかの確認をする。
             using (var controller = new ServiceController(info.serviceName))
