@@ -15,4 +15,4 @@ if [ -z "$DISPLAY" ]; then
     run=(xvfb-run -a -s "-screen 0 1280x800x24")
 fi
 "${run[@]}" mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-    tests/bin/Release/net48/Tests.dll -noshadow "$@"
+    tests/bin/Release/net48/Tests.dll -noshadow -noappdomain "$@"

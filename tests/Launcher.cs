@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -39,6 +41,20 @@ namespace Tests
         {
             return Activator.CreateInstance(Setup.GetType("proskeSetup." + type), true);
         }
+
+        /// <summary>Holds a port as another program would; one already held elsewhere is left so.</summary>
+        public static TcpListener Hold(int port)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                listener.Start();
+            }
+            catch (SocketException)
+            {
+            }
+            return listener;
+        }
     }
 
     /// <summary>
@@ -57,6 +73,7 @@ namespace Tests
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 int next = 0;
                 Form answered = null;
+                var seen = new List<Form>();
                 timer.Tick += (s, e) =>
                 {
                     Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
@@ -69,6 +86,7 @@ namespace Tests
                     {
                         return;
                     }
+                    seen.Add(form);
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                     shown.Add(text != null ? (string)text.GetValue(form) : form.Text);
                     Action<Form> answer = answers[next++];
@@ -84,6 +102,13 @@ namespace Tests
                     error = e;
                 }
                 timer.Dispose();
+                // Windows that the thread leaves would stay on the display for later tests, and
+                // Mono fails to finalize forms that were not disposed.
+                foreach (Form form in Application.OpenForms.Cast<Form>().Concat(seen).ToList())
+                {
+                    form.Dispose();
+                }
+                Application.DoEvents();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -101,14 +126,14 @@ namespace Tests
             return form => form.DialogResult = result;
         }
 
-        /// <summary>Selects a form's list row (none when row is -1), then clicks one of its buttons.</summary>
-        public static Action<Form> Pick(int row, string button)
+        /// <summary>Selects the list row that starts with this text (none where it is null), then clicks a button.</summary>
+        public static Action<Form> Pick(string row, string button)
         {
             return form =>
             {
-                if (row >= 0)
+                if (row != null)
                 {
-                    ((ListView)form.Controls.Find("listView1", true)[0]).Items[row].Selected = true;
+                    ((ListView)form.Controls.Find("listView1", true)[0]).Items.Cast<ListViewItem>().First(i => i.Text == row).Selected = true;
                 }
                 ((Button)form.Controls.Find(button, true)[0]).PerformClick();
             };
@@ -127,7 +152,7 @@ namespace Tests
 
         static string FindRoot()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Path.GetDirectoryName(typeof(SetupRun).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "Setup.sln")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));

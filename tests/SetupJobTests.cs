@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -56,8 +54,8 @@ namespace Tests
         [Fact]
         public void FreshMachineGetsFreePortsThenTheDriverAndThePackage()
         {
-            var http = Hold(8080);
-            var pgsql = Hold(5432);
+            var http = Launcher.Hold(8080);
+            var pgsql = Launcher.Hold(5432);
             try
             {
                 using (var run = new SetupRun())
@@ -103,20 +101,6 @@ namespace Tests
                 Assert.Equal(new[] { "vcredist_x86.exe /passive /norestart" }, run.Log);
                 Assert.False(run.UserKeyExists(@"Software\garlaria\proske"));
             }
-        }
-
-        /// <summary>Holds a port as another program would; one already held elsewhere is left so.</summary>
-        static TcpListener Hold(int port)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            try
-            {
-                listener.Start();
-            }
-            catch (SocketException)
-            {
-            }
-            return listener;
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Tests
 
         static void Run(string file)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateInUCode.exe");
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(SetupRun).Assembly.Location), "UpdateInUCode.exe");
             using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + file + "\"") { UseShellExecute = false }))
             {
                 p.WaitForExit();
