@@ -4,7 +4,7 @@ set -e
 cd "$(dirname "$0")"
 ./build.sh
 root=$(pwd)
-packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+packages=$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')
 host=$(mktemp -d)
 trap 'rm -rf "$host"' EXIT
 # The tests that call the launcher in this process get a host folder of their own.

@@ -27,9 +27,7 @@ namespace Tests
             Type t = Setup.GetType("proskeSetup." + type);
             try
             {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Static | BindingFlags.Instance
-                    | BindingFlags.Public | BindingFlags.NonPublic);
-                return m.Invoke(m.IsStatic ? null : Activator.CreateInstance(t, true), args);
+                return t.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
             }
             catch (TargetInvocationException e)
             {
@@ -126,7 +124,7 @@ namespace Tests
             return form => form.DialogResult = result;
         }
 
-        /// <summary>Selects the list row that starts with this text (none where it is null), then clicks a button.</summary>
+        /// <summary>Selects the list row whose first column shows this text (none where it is null), then clicks a button.</summary>
         public static Action<Form> Pick(string row, string button)
         {
             return form =>
