@@ -21,7 +21,7 @@ media=$host/media
 
 rm -rf "$media"/evtavan_x*.msi "$media"/vcredist_x*.exe "$media"/psqlodbc_x*
 cp "$root/001_proskeSetup/bin/Release/net48/proskeSetup.exe" "$media/"
-cp "$root/stubs/WindowsHost/bin/Release/net48/"{WindowsHost.exe,0Harmony.dll} "$media/"
+cp "$root/stubs/WindowsHost/bin/Release/net48/"{WindowsHost.exe,WindowsHost.exe.config,0Harmony.dll} "$media/"
 cp "$root/stubs/logged-program.sh" "$media/vcredist_$package.exe"
 touch "$media/evtavan_$package.msi"
 mkdir -p "$media/psqlodbc_$package"
