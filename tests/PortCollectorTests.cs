@@ -8,7 +8,7 @@ namespace Tests
     public class PortCollectorTests
     {
         [Fact]
-        public void SortsHeldPortsByTheAddressTheyListenOn()
+        public void TellsHeldPortsApartByTheAddressTheyListenOn()
         {
             var loopback = new TcpListener(IPAddress.Loopback, 0);
             var any = new TcpListener(IPAddress.Any, 0);

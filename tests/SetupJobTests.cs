@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -76,8 +77,8 @@ namespace Tests
                     string[] log = run.Log;
                     Assert.Equal(3, log.Length);
                     Assert.Equal("msiexec.exe /i " + run.MediaDir + @"/psqlodbc_x64\psqlodbc_x64.msi /passive /norestart", log[1]);
-                    Assert.Matches("^msiexec.exe /i " + run.MediaDir + @"\\evtavan_x64.msi /l\*vx "
-                        + run.HostDir + @"/temp/garlaria_proske_setup_\d{14}.log$", log[2]);
+                    Assert.Matches("^" + Regex.Escape("msiexec.exe /i " + run.MediaDir + @"\evtavan_x64.msi /l*vx "
+                        + run.HostDir + "/temp/garlaria_proske_setup_") + @"\d{14}\.log$", log[2]);
                     Assert.False(run.UserKeyExists(@"Software\garlaria\proske"));
                 }
             }
