@@ -1,9 +1,10 @@
 // Stand-in for two parts of Windows that Mono lacks, for the setup launcher:
 // - the user environment: Get/SetEnvironmentVariable with the target User read and write
 //   HKEY_CURRENT_USER\Environment, as Windows keeps them (an empty value deletes);
-// - service control: ServiceController's Status, Start() and WaitForStatus(status) for the
-//   services whose state the host folder keeps, as a file $WINHOST_DIR/services/<name> that
-//   holds Running or Stopped (names in lower case, since Windows matches them in any case).
+// - service control: ServiceController's Status, Start() and WaitForStatus(status[, timeout])
+//   for the services whose state the host folder keeps, as a file $WINHOST_DIR/services/<name>
+//   that holds Running, Stopped, or Failing for a stopped service that stops again whenever it
+//   is started (names in lower case, since Windows matches them in any case).
 // It patches those members with Harmony, then calls the launcher's entry point from its own
 // folder, so that the launcher's Application.StartupPath is the install media.
 using System;
@@ -42,6 +43,8 @@ namespace WindowsHost
                 new HarmonyMethod(typeof(HostPatches), nameof(Start)));
             harmony.Patch(typeof(ServiceController).GetMethod("WaitForStatus", new[] { typeof(ServiceControllerStatus) }),
                 new HarmonyMethod(typeof(HostPatches), nameof(WaitForStatus)));
+            harmony.Patch(typeof(ServiceController).GetMethod("WaitForStatus", new[] { typeof(ServiceControllerStatus), typeof(TimeSpan) }),
+                new HarmonyMethod(typeof(HostPatches), nameof(WaitForStatusOrTimeout)));
         }
 
         static bool GetEnvironmentVariable(string __0, EnvironmentVariableTarget __1, ref string __result)
@@ -86,7 +89,10 @@ namespace WindowsHost
         static bool Start(string ____name)
         {
             ServiceState(____name);
-            File.WriteAllText(StateFile(____name), ServiceControllerStatus.Running + "\n");
+            if (File.ReadAllText(StateFile(____name)).Trim() != "Failing")
+            {
+                File.WriteAllText(StateFile(____name), ServiceControllerStatus.Running + "\n");
+            }
             return false;
         }
 
@@ -95,6 +101,20 @@ namespace WindowsHost
         {
             while (ServiceState(____name) != __0)
             {
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        static bool WaitForStatusOrTimeout(string ____name, ServiceControllerStatus __0, TimeSpan __1)
+        {
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (ServiceState(____name) != __0)
+            {
+                if (waited.Elapsed > __1)
+                {
+                    throw new System.ServiceProcess.TimeoutException("Time out has expired and the operation has not been completed.");
+                }
                 Thread.Sleep(100);
             }
             return false;
@@ -112,7 +132,8 @@ namespace WindowsHost
             {
                 throw new InvalidOperationException("Service " + name + " was not found on computer '.'.");
             }
-            return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(file).Trim());
+            string state = File.ReadAllText(file).Trim();
+            return state == "Failing" ? ServiceControllerStatus.Stopped : (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), state);
         }
     }
 }
