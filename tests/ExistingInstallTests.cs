@@ -12,7 +12,8 @@ namespace Tests
     /// <summary>
     /// The launcher's settings step on a 64-bit OS with the 64-bit package, run in this process
     /// with the host's patches. Each test lays an installed Tomcat or PostgreSQL into this
-    /// process's host registry and folder as their installers leave them.
+    /// process's host registry and folder as their installers leave them (Tomcat's 32-bit
+    /// installer under Wow6432Node).
     /// </summary>
     public class ExistingInstallTests : IDisposable
     {
@@ -59,7 +60,7 @@ namespace Tests
                 + "</Service></Server>");
             Process.Start("cp", "\"" + SetupRun.Root + "/stubs/tomcat7.sh\" \"" + home + "/bin/Tomcat7.exe\"").WaitForExit();
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Wow6432Node\Apache Software Foundation\Procrun 2.0\" + instance);
-            RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Apache Software Foundation\Tomcat\" + version + @"\" + instance);
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Wow6432Node\Apache Software Foundation\Tomcat\" + version + @"\" + instance);
             key.SetValue("InstallPath", home);
             key.SetValue("Version", version + ".1");
             File.WriteAllText(Path.Combine(HostDir, "services", instance.ToLowerInvariant()), state);

@@ -418,8 +418,8 @@ namespace proskeSetup
             // HKEY_LOCAL_MACHINE
             RegistryKey localMachine = Registry.LocalMachine;
 
-            // On a 64-bit OS the Procrun check reads Wow6432Node, but the Tomcat key below is read
-            // without it. Both reads go through this process's registry view.
+            // On a 64-bit OS both the Procrun check and the Tomcat key read Wow6432Node, where
+            // Tomcat's 32-bit installer registers them.
             RegistryKey ignoreKey = localMachine.OpenSubKey("SOFTWARE");
             RegistryKey procrun = null;
 
@@ -445,7 +445,7 @@ namespace proskeSetup
             else
             {
                 // Tomcatの確認
-                RegistryKey tomcatKey = ignoreKey.OpenSubKey("Apache Software Foundation\\Tomcat");
+                RegistryKey tomcatKey = ignoreKey.OpenSubKey((os64 ? "Wow6432Node\\" : "") + "Apache Software Foundation\\Tomcat");
                 if (tomcatKey == null || tomcatKey.GetSubKeyNames().Length == 0)
                 {
                     rtn = false;
