@@ -59,7 +59,7 @@ namespace proskeSetup
         public const short NO_ERROR = 0;
         public const short ERROR_NOT_SUPPORTED = 50;
         public const short ERROR_INVALID_PARAMETER = 87;
-        public const short ERROR_INSUFFICIENT_BUFFER = 112;
+        public const short ERROR_INSUFFICIENT_BUFFER = 122;
         public const short MIB_TCP_STATE_CLOSED = 1;
         public const short MIB_TCP_STATE_LISTEN = 2;
         public const short MIB_TCP_STATE_SYN_SENT = 3;
@@ -146,6 +146,13 @@ namespace proskeSetup
             try
             {
                 RetVal = GetTcpTable(pTcpTable, ref AllocSize, true);
+                // Connections opened since the size query make the table larger; GetTcpTable
+                // then writes the new size into AllocSize.
+                while (RetVal == ERROR_INSUFFICIENT_BUFFER)
+                {
+                    pTcpTable = Marshal.ReAllocHGlobal(pTcpTable, new IntPtr(AllocSize));
+                    RetVal = GetTcpTable(pTcpTable, ref AllocSize, true);
+                }
 
                 if (RetVal == NO_ERROR)
                 {
