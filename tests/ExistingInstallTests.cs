@@ -205,6 +205,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AServiceThatNeverStartsEndsTheSettingsWithAnErrorAfterTwoMinutes()
+        {
+            LayTomcat("7.0", "Tomcat7", 8180, "Failing");
+            LayPgsql("9.2.4", 5433, "Failing");
+            var waited = Stopwatch.StartNew();
+
+            Assert.IsType<System.ServiceProcess.TimeoutException>(Assert.Throws<Exception>(() => SetSettingIni()).InnerException);
+            File.WriteAllText(Path.Combine(HostDir, "services", "tomcat7"), "Running");
+            Assert.IsType<System.ServiceProcess.TimeoutException>(Assert.Throws<Exception>(() => SetSettingIni()).InnerException);
+
+            Assert.InRange(waited.Elapsed, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
+            Assert.Equal("Failing", State("postgresql-x64-9.2"));
+        }
+
+        [Fact]
         public void SeveralPgsqlsAreChosenInTheDialogAndOlderLeftOut()
         {
             LayPgsql("9.2.4", 5432, "Stopped");

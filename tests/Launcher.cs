@@ -109,8 +109,10 @@ namespace Tests
                 Application.DoEvents();
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
-            Assert.True(thread.Join(60000), "a dialog stayed open: " + string.Join(" / ", shown));
+            // Longer than the two minutes the launcher waits for a service to start.
+            Assert.True(thread.Join(180000), "a dialog stayed open: " + string.Join(" / ", shown));
             if (error != null)
             {
                 throw new Exception("after " + string.Join(" / ", shown), error);

@@ -107,7 +107,9 @@ namespace proskeSetup {
 					
 					pgsqlInfos.Add(info);
 				}
+				key.Close();
 			}
+			rk.Close();
 
 			if (isOverMax) {
 				label2.Visible    = true;
@@ -128,13 +130,15 @@ namespace proskeSetup {
 			rk.SetValue("Port",        info.port.ToString(), RegistryValueKind.String);
 			rk.SetValue("DataPath",    info.dataPath,    RegistryValueKind.String);
 			rk.SetValue("SuperUser",   info.superuser,   RegistryValueKind.String);
+			rk.Close();
 
 			//PostgreSQLのサーバが「起動していない」場合は起動する
 			using (ServiceController sc = new ServiceController(info.serviceName)) {
 				if (sc.Status == ServiceControllerStatus.Stopped) {
 					sc.Start();
-					// No timeout is given, so this blocks until the service reports Running.
-					sc.WaitForStatus(ServiceControllerStatus.Running);
+					// A service that has not reported Running within two minutes throws a
+					// TimeoutException, which ends the setup with an error.
+					sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
 				}
 			}
 		}

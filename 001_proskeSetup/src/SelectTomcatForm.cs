@@ -176,6 +176,7 @@ namespace proskeSetup
                         info.version = ver;
                         this.tomcatInfos.Add(info);
                     }
+                    rs1.Close();
                 }
 
             }
@@ -195,6 +196,7 @@ namespace proskeSetup
             regSubKey.SetValue("Port", info.port.ToString(), RegistryValueKind.String);
             regSubKey.SetValue("PortA", info.porta.ToString(), RegistryValueKind.String);
             regSubKey.SetValue("PortSD", info.portsd.ToString(), RegistryValueKind.String);
+            regSubKey.Close();
 
             //起動してるかどうかの確認をする。
             using (var controller = new ServiceController(info.serviceName))
@@ -207,15 +209,17 @@ namespace proskeSetup
                     psi.FileName = Path.Combine(info.installPath, @"bin\Tomcat7.exe");
                     psi.Arguments = "start " + info.serviceName;
                     psi.Verb = "runas";
-                    psi.UseShellExecute = false;
+                    // Shell execute is what makes the runas verb ask for elevation.
+                    psi.UseShellExecute = true;
                     psi.WindowStyle = ProcessWindowStyle.Hidden;
                     psi.CreateNoWindow = true;
 
                     try
                     {
-                        Process.Start(psi);
-                        // There is no timeout, so this waits until the service reports Running.
-                        controller.WaitForStatus(ServiceControllerStatus.Running);
+                        Process.Start(psi)?.Dispose();
+                        // A service that has not reported Running within two minutes throws a
+                        // TimeoutException, which ends the setup with an error.
+                        controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
                     }
                     catch (Exception)
                     {

@@ -1,7 +1,7 @@
 // Stand-in for two parts of Windows that Mono lacks, for the setup launcher:
 // - the user environment: Get/SetEnvironmentVariable with the target User read and write
 //   HKEY_CURRENT_USER\Environment, as Windows keeps them (an empty value deletes);
-// - service control: ServiceController's Status, Start() and WaitForStatus(status[, timeout])
+// - service control: ServiceController's Status, Start() and WaitForStatus(status, timeout)
 //   for the services whose state the host folder keeps, as a file $WINHOST_DIR/services/<name>
 //   that holds Running, Stopped, or Failing for a stopped service that stops again whenever it
 //   is started (names in lower case, since Windows matches them in any case).
@@ -41,10 +41,8 @@ namespace WindowsHost
                 new HarmonyMethod(typeof(HostPatches), nameof(Status)));
             harmony.Patch(typeof(ServiceController).GetMethod("Start", Type.EmptyTypes),
                 new HarmonyMethod(typeof(HostPatches), nameof(Start)));
-            harmony.Patch(typeof(ServiceController).GetMethod("WaitForStatus", new[] { typeof(ServiceControllerStatus) }),
-                new HarmonyMethod(typeof(HostPatches), nameof(WaitForStatus)));
             harmony.Patch(typeof(ServiceController).GetMethod("WaitForStatus", new[] { typeof(ServiceControllerStatus), typeof(TimeSpan) }),
-                new HarmonyMethod(typeof(HostPatches), nameof(WaitForStatusOrTimeout)));
+                new HarmonyMethod(typeof(HostPatches), nameof(WaitForStatus)));
         }
 
         static bool GetEnvironmentVariable(string __0, EnvironmentVariableTarget __1, ref string __result)
@@ -96,17 +94,7 @@ namespace WindowsHost
             return false;
         }
 
-        /// <summary>Waits with no timeout, like the member it stands in for.</summary>
-        static bool WaitForStatus(string ____name, ServiceControllerStatus __0)
-        {
-            while (ServiceState(____name) != __0)
-            {
-                Thread.Sleep(100);
-            }
-            return false;
-        }
-
-        static bool WaitForStatusOrTimeout(string ____name, ServiceControllerStatus __0, TimeSpan __1)
+        static bool WaitForStatus(string ____name, ServiceControllerStatus __0, TimeSpan __1)
         {
             var waited = System.Diagnostics.Stopwatch.StartNew();
             while (ServiceState(____name) != __0)
