@@ -39,8 +39,8 @@ namespace proskeSetup
             // exception here still ends Main.
             try
             {
-                string programData = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
-                if (programData != null && !String.Empty.Equals(programData))
+                string programFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+                if (programFilesX86 != null && !String.Empty.Equals(programFilesX86))
                 {
                     os64 = true;
                 }
@@ -420,20 +420,20 @@ namespace proskeSetup
 
             // On a 64-bit OS both the Procrun check and the Tomcat key read Wow6432Node, where
             // Tomcat's 32-bit installer registers them.
-            RegistryKey ignoreKey = localMachine.OpenSubKey("SOFTWARE");
+            RegistryKey softwareKey = localMachine.OpenSubKey("SOFTWARE");
             RegistryKey procrun = null;
 
             if (os64)
             {
                 // Windows（x64）
                 // SOFTWARE\\Wow6432Node\\Apache Software Foundation\\Procrun 2.0
-                procrun = ignoreKey.OpenSubKey("Wow6432Node\\Apache Software Foundation\\Procrun 2.0");
+                procrun = softwareKey.OpenSubKey("Wow6432Node\\Apache Software Foundation\\Procrun 2.0");
             }
             else
             {
                 // Windows（x86）
                 // SOFTWARE\\Apache Software Foundation\\Procrun 2.0
-                procrun = ignoreKey.OpenSubKey("Apache Software Foundation\\Procrun 2.0");
+                procrun = softwareKey.OpenSubKey("Apache Software Foundation\\Procrun 2.0");
             }
 
 
@@ -445,7 +445,7 @@ namespace proskeSetup
             else
             {
                 // Tomcatの確認
-                RegistryKey tomcatKey = ignoreKey.OpenSubKey((os64 ? "Wow6432Node\\" : "") + "Apache Software Foundation\\Tomcat");
+                RegistryKey tomcatKey = softwareKey.OpenSubKey((os64 ? "Wow6432Node\\" : "") + "Apache Software Foundation\\Tomcat");
                 if (tomcatKey == null || tomcatKey.GetSubKeyNames().Length == 0)
                 {
                     rtn = false;
@@ -458,7 +458,7 @@ namespace proskeSetup
                     Boolean installed = false;
 
                     // バージョン確認用
-                    decimal i;
+                    decimal verNum;
                     decimal minVer = decimal.MaxValue;
 
                     // インストールされているすべてのバージョン分チェック
@@ -466,10 +466,10 @@ namespace proskeSetup
                     {
                         // Subkey names such as "7.0" parse as decimals. Names that are not numbers
                         // are skipped.
-                        if (decimal.TryParse(ver, out i))
+                        if (decimal.TryParse(ver, out verNum))
                         {
                             // インストールされているバージョンが指定バージョン以上の場合
-                            if (new decimal(7) <= i)
+                            if (new decimal(7) <= verNum)
                             {
 
                                 // Only versions 7 and above that have at least one instance subkey
@@ -482,9 +482,9 @@ namespace proskeSetup
                                 {
 
                                     // 最小バージョン確認
-                                    if (i < minVer)
+                                    if (verNum < minVer)
                                     {
-                                        minVer = i;
+                                        minVer = verNum;
                                     }
 
                                     RegistryKey userKey = Registry.CurrentUser;
@@ -587,7 +587,7 @@ namespace proskeSetup
             bool rtn = true;
 
             RegistryKey localMachine = Registry.LocalMachine;
-            RegistryKey ignore = localMachine.OpenSubKey("SOFTWARE");
+            RegistryKey softwareKey = localMachine.OpenSubKey("SOFTWARE");
 
             RegistryKey pgService;
             RegistryKey pgInstall;
@@ -595,13 +595,13 @@ namespace proskeSetup
             // on a 64-bit OS uses Wow6432Node, and that combination is rejected earlier in Main.
             if (os64 == is64)
             {
-                pgService = ignore.OpenSubKey("PostgreSQL\\Services");
-                pgInstall = ignore.OpenSubKey("PostgreSQL\\Installations");
+                pgService = softwareKey.OpenSubKey("PostgreSQL\\Services");
+                pgInstall = softwareKey.OpenSubKey("PostgreSQL\\Installations");
             }
             else
             {
-                pgService = ignore.OpenSubKey("Wow6432Node\\PostgreSQL\\Services");
-                pgInstall = ignore.OpenSubKey("Wow6432Node\\PostgreSQL\\Installations");
+                pgService = softwareKey.OpenSubKey("Wow6432Node\\PostgreSQL\\Services");
+                pgInstall = softwareKey.OpenSubKey("Wow6432Node\\PostgreSQL\\Installations");
             }
             // PostgreSQLの確認
             if (pgService == null || pgService.GetSubKeyNames().Length == 0)
@@ -619,10 +619,10 @@ namespace proskeSetup
                 Boolean installed = false;
 
                 // バージョン確認用
-                decimal i;
+                decimal verNum;
                 decimal minVer = decimal.MaxValue;
                 decimal maxVer = new decimal(0);
-                Regex intgr = new Regex("^\\d+\\.\\d+");
+                Regex versionPattern = new Regex("^\\d+\\.\\d+");
                 // Every Installations entry is expected to have a matching Services entry with the
                 // same name. pgInstall and pgSvc are not null-checked.
                 foreach (string name in pgInstall.GetSubKeyNames())
@@ -633,24 +633,24 @@ namespace proskeSetup
                     // インストールされているバージョン
                     string insVer = (string)pgIns.GetValue("Version");
                     // 先頭数文字（数字.数字）のみを取得するよう変更
-                    string pattern = intgr.Match(insVer).Value;
+                    string compVer = versionPattern.Match(insVer).Value;
                     // Only the leading "digits.digits" is kept, so "9.2.4" becomes 9.2 and "9.10"
                     // becomes 9.10m, which compares below 9.2m.
-                    if (decimal.TryParse(pattern, out i))
+                    if (decimal.TryParse(compVer, out verNum))
                     {
                         // インストールされているバージョンが指定バージョン以上の場合
-                        if (9.2m <= i)
+                        if (9.2m <= verNum)
                         {
 
                             // 最小バージョン確認
-                            if (i < minVer)
+                            if (verNum < minVer)
                             {
-                                minVer = i;
+                                minVer = verNum;
                             }
                             // 最大バージョン確認
-                            if (maxVer < i)
+                            if (maxVer < verNum)
                             {
-                                maxVer = i;
+                                maxVer = verNum;
                             }
 
                             // 全部ループで行くためtrueに
@@ -705,17 +705,17 @@ namespace proskeSetup
             // HKEY_LOCAL_MACHINE
             RegistryKey localMachine = Registry.LocalMachine;
 
-            RegistryKey ignoreKey = localMachine.OpenSubKey("SOFTWARE");
+            RegistryKey softwareKey = localMachine.OpenSubKey("SOFTWARE");
             RegistryKey odbcDrivers = null;
 
             if (os64 == is64)
             {
                 // os64 and is64 or !os64 and !is64
-                odbcDrivers = ignoreKey.OpenSubKey("ODBC\\ODBCINST.INI\\ODBC Drivers");
+                odbcDrivers = softwareKey.OpenSubKey("ODBC\\ODBCINST.INI\\ODBC Drivers");
             }
             else
             {
-                odbcDrivers = ignoreKey.OpenSubKey("Wow6432Node\\ODBC\\ODBCINST.INI\\ODBC Drivers");
+                odbcDrivers = softwareKey.OpenSubKey("Wow6432Node\\ODBC\\ODBCINST.INI\\ODBC Drivers");
             }
 
             Object val;
