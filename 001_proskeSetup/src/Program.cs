@@ -639,7 +639,7 @@ namespace proskeSetup
                     if (decimal.TryParse(compVer, out verNum))
                     {
                         // インストールされているバージョンが指定バージョン以上の場合
-                        if (9.2m <= verNum)
+                        if (Const.PGSQL_MIN_VER <= verNum)
                         {
 
                             // 最小バージョン確認

@@ -78,7 +78,7 @@ namespace proskeSetup {
 			string maxVer = Environment.GetEnvironmentVariable(Const.ENVKEY_PGSQL_MAX_VER, EnvironmentVariableTarget.User);
 
 			//9.3超えのバージョンか
-			bool isOverMax = 9.3m < Decimal.Parse(minVer);
+			bool isOverMax = Const.PGSQL_MAX_VER < Decimal.Parse(minVer);
 
 			RegistryKey rcu = Registry.CurrentUser;
 			RegistryKey rk = rcu.OpenSubKey(@"Software\garlaria\proske\Pgsql");
@@ -94,7 +94,7 @@ namespace proskeSetup {
 				decimal verNum = Decimal.Parse(compVer);
 
 				//指定された範囲のバージョンであることを確認して登録
-				if (isOverMax || ((decimal)92 / 10 <= verNum && verNum <= (decimal)93 / 10)) {
+				if (isOverMax || (Const.PGSQL_MIN_VER <= verNum && verNum <= Const.PGSQL_MAX_VER)) {
 					PgsqlInfo info;
 					
 					info.serviceName = name;
