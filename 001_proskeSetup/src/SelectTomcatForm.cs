@@ -140,10 +140,10 @@ namespace proskeSetup
         /// </summary>
         private void init()
         {
-            String vString = Environment.GetEnvironmentVariable(Const.ENVKEY_TOMCAT_MIN_VER, EnvironmentVariableTarget.User);
+            String minVer = Environment.GetEnvironmentVariable(Const.ENVKEY_TOMCAT_MIN_VER, EnvironmentVariableTarget.User);
             // Without a required version, endInit stays false and the list stays null, so start
             // does nothing.
-            if (string.IsNullOrEmpty(vString))
+            if (string.IsNullOrEmpty(minVer))
             {
                 return;
             }
@@ -156,27 +156,27 @@ namespace proskeSetup
             // decimal.Parse throws on text that is not a number. Any value equal to 7, such as
             // "7.0", collects entries. Other versions leave the list empty, which leads to the
             // install prompt.
-            if (decimal.Parse(vString) == 7m)
+            if (decimal.Parse(minVer) == 7m)
             {
                 //Tomcatの詳細を取得する
                 foreach (string name in regSubKey.GetSubKeyNames())
                 {
-                    RegistryKey rs1 = regSubKey.OpenSubKey(name);
-                    var ver = (string)rs1.GetValue("Version");
+                    RegistryKey serviceKey = regSubKey.OpenSubKey(name);
+                    var ver = (string)serviceKey.GetValue("Version");
                     // Only "7.x" versions are listed. A subkey without a Version value fails here.
                     if (ver.StartsWith("7."))
                     {
                         var info = new TomcatInfo();
                         info.serviceName = name;
-                        info.installPath = (string)rs1.GetValue("InstallPath");
+                        info.installPath = (string)serviceKey.GetValue("InstallPath");
                         // Port values must be stored as DWORD, or the int cast throws.
-                        info.port = (int)rs1.GetValue("Port");
-                        info.porta = (int)rs1.GetValue("PortA");
-                        info.portsd = (int)rs1.GetValue("PortSD");
+                        info.port = (int)serviceKey.GetValue("Port");
+                        info.porta = (int)serviceKey.GetValue("PortA");
+                        info.portsd = (int)serviceKey.GetValue("PortSD");
                         info.version = ver;
                         this.tomcatInfos.Add(info);
                     }
-                    rs1.Close();
+                    serviceKey.Close();
                 }
 
             }
