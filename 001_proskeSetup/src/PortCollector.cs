@@ -111,22 +111,22 @@ namespace proskeSetup
         /// </summary>
         public bool ContainsPort(int port, TargetType type)
         {
-            bool func = false;
+            bool contains = false;
 
             switch (type)
             {
                 case TargetType.Any:
-                    func = this.portListForAnyIP.Contains(port);
+                    contains = this.portListForAnyIP.Contains(port);
                     break;
                 case TargetType.Localhost:
-                    func = this.portListForLocalhost.Contains(port);
+                    contains = this.portListForLocalhost.Contains(port);
                     break;
                 case TargetType.All:
-                    func = this.portListForAll.Contains(port);
+                    contains = this.portListForAll.Contains(port);
                     break;
             }
 
-            return func;
+            return contains;
         }
 
         // TCP port information collectors
@@ -166,25 +166,25 @@ namespace proskeSetup
                         // (five ints), so row 2 sits at offset 4 + 2 * 20 = 44. ToInt64 keeps the
                         // whole pointer on a 64-bit process.
                         IntPtr pTCPRow = new IntPtr(pTcpTable.ToInt64() + 4 + i * Marshal.SizeOf(typeof(MIB_TCPROW)));
-                        MIB_TCPROW tTCPRow = new MIB_TCPROW();
+                        MIB_TCPROW nativeRow = new MIB_TCPROW();
 
-                        tTCPRow = (MIB_TCPROW)(Marshal.PtrToStructure(pTCPRow, typeof(MIB_TCPROW)));
+                        nativeRow = (MIB_TCPROW)(Marshal.PtrToStructure(pTCPRow, typeof(MIB_TCPROW)));
 
-                        TcpRow BTCPRow = new TcpRow();
-                        BTCPRow.LocalAddr = tTCPRow.dwLocalAddr;
-                        BTCPRow.LocalPort = tTCPRow.dwLocalPort;
-                        BTCPRow.RemoteAddr = tTCPRow.dwRemoteAddr;
-                        BTCPRow.RemotePort = tTCPRow.dwRemotePort;
-                        BTCPRow.State = (int)tTCPRow.dwState;
+                        TcpRow row = new TcpRow();
+                        row.LocalAddr = nativeRow.dwLocalAddr;
+                        row.LocalPort = nativeRow.dwLocalPort;
+                        row.RemoteAddr = nativeRow.dwRemoteAddr;
+                        row.RemotePort = nativeRow.dwRemotePort;
+                        row.State = nativeRow.dwState;
 
                         // A row with no remote address carries no meaningful remote port, so it is
                         // zeroed to keep such rows uniform.
-                        if (BTCPRow.RemoteAddr == 0)
+                        if (row.RemoteAddr == 0)
                         {
-                            BTCPRow.RemotePort = 0;
+                            row.RemotePort = 0;
                         }
 
-                        TcpRowList.Add(BTCPRow);
+                        TcpRowList.Add(row);
                     }
                     return TcpRowList;
                 }
@@ -207,16 +207,16 @@ namespace proskeSetup
         {
             // The address arrives in network byte order, and BitConverter is little-endian on
             // Windows, so byte 0 is the first octet: 0x0100007F prints as 127.0.0.1.
-            byte[] GetBytes = System.BitConverter.GetBytes(Address);
+            byte[] addressBytes = System.BitConverter.GetBytes(Address);
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            sb.Append(GetBytes[0].ToString());
+            sb.Append(addressBytes[0].ToString());
             sb.Append(".");
-            sb.Append(GetBytes[1].ToString());
+            sb.Append(addressBytes[1].ToString());
             sb.Append(".");
-            sb.Append(GetBytes[2].ToString());
+            sb.Append(addressBytes[2].ToString());
             sb.Append(".");
-            sb.Append(GetBytes[3].ToString());
+            sb.Append(addressBytes[3].ToString());
 
             return sb.ToString();
         }
