@@ -20,7 +20,7 @@ host=$(cd "$host" && pwd)
 media=$host/media
 
 rm -rf "$media"/evtavan_x*.msi "$media"/vcredist_x*.exe "$media"/psqlodbc_x*
-cp "$root/001_proskeSetup/bin/Release/net48/proskeSetup.exe" "$media/"
+cp "$root/proskeSetup/bin/Release/net48/proskeSetup.exe" "$media/"
 cp "$root/stubs/WindowsHost/bin/Release/net48/"{WindowsHost.exe,WindowsHost.exe.config,0Harmony.dll} "$media/"
 cp "$root/stubs/logged-program.sh" "$media/vcredist_$package.exe"
 touch "$media/evtavan_$package.msi"
